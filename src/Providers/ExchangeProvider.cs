@@ -1,7 +1,6 @@
 using room_custom_provider.Models.Event;
 using room_custom_provider.Models.Metadata;
 using room_custom_provider.Models.People;
-using room_custom_provider.Models.Resources.Icals;
 using room_custom_provider.Models.Rooms;
 using System;
 using System.Collections.Generic;
