@@ -25,11 +25,11 @@ namespace room_custom_provider.Tests
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mailboxes.json"));
         }
 
-        public static HttpClient Client()
+        public static HttpClient Client(Action<HttpConfiguration> registerComponents = null)
         {
             var config = new HttpConfiguration();
             WebApiConfig.Register(config);
-            UnityConfig.RegisterComponents(config);
+            (registerComponents ?? UnityConfig.RegisterComponents)(config);
             config.EnsureInitialized();
             return new HttpClient(new HttpServer(config)) { BaseAddress = new Uri("http://localhost/") };
         }

@@ -2,6 +2,7 @@ namespace room_custom_provider.App_Start
 {
     #region
 
+    using System.Configuration;
     using System.Web.Http;
     using Unity;
     using Unity.Lifetime;
@@ -24,7 +25,10 @@ namespace room_custom_provider.App_Start
             var container = new UnityContainer();
 
             //register all your components with the container here
-            container.RegisterType<IProvider, ExchangeProvider>(new HierarchicalLifetimeManager());
+            if (ConfigurationManager.AppSettings["Provider"] == "CiscoProxy")
+                container.RegisterType<IProvider, CiscoProxyProvider>(new HierarchicalLifetimeManager());
+            else
+                container.RegisterType<IProvider, ExchangeProvider>(new HierarchicalLifetimeManager());
 
 
             //let Web API know that Unity is going to be used as the dependency resolver

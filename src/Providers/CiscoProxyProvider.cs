@@ -414,6 +414,7 @@ namespace room_custom_provider.Providers
                 var request = new RestRequest(Method.DELETE);
                 request.AddHeader("Authorization", "Bearer " + bearerToken);
                 IRestResponse response = client.Execute(request);
+                rm = response.IsSuccessful;
 
             }
             catch (Exception e)

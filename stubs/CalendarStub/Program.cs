@@ -1,7 +1,9 @@
-// Stand-in for the Exchange server that room_custom_provider calls, for this machine only: it is not Exchange.
-// It listens on the loopback prefix given on its command line, takes its mailboxes (service accounts, rooms,
-// room lists) from mailboxes.json beside it, keeps each mailbox's calendar in memory, and answers the Exchange
-// Web Services SOAP operations that ExchangeProvider sends, for the accounts of its data file (Basic).
+// Stand-in for the Exchange server and the REST calendar service that room_custom_provider calls, for this
+// machine only: it is neither. It listens on the loopback prefix given on its command line, takes its mailboxes
+// (service accounts, rooms, room lists) and OAuth clients from mailboxes.json beside it, and keeps each mailbox's
+// calendar in memory. It answers the Exchange Web Services SOAP operations that ExchangeProvider sends, for the
+// accounts of its data file (Basic); a client-credentials token request ending in /token, for its clients; and,
+// with such a token, the calendar REST calls under .../users/{mailbox}/ that CiscoProxyProvider sends.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,6 +14,7 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace CalendarStub
 {
@@ -22,16 +25,18 @@ namespace CalendarStub
         static readonly XNamespace T = "http://schemas.microsoft.com/exchange/services/2006/types";
 
         public class Mailbox { public string address, name, password; public List<string> rooms; }
-        public class Data { public List<Mailbox> accounts, rooms, roomLists; }
+        public class Client { public string id, secret; }
+        public class Data { public List<Mailbox> accounts, rooms, roomLists; public List<Client> clients; }
         class Item
         {
-            public string Id = NewId(), ChangeKey = NewId(), Mailbox, Subject, OrganizerName, OrganizerAddress;
+            public string Id = NewId(), ChangeKey = NewId(), Mailbox, Subject, Location, OrganizerName, OrganizerAddress;
             public DateTime Start, End;
             public Dictionary<string, string> Properties = new Dictionary<string, string>();
         }
 
         static Data data;
         static readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
+        static readonly HashSet<string> tokens = new HashSet<string>();
 
         public static void Main(string[] args)
         {
@@ -52,13 +57,30 @@ namespace CalendarStub
 
         static void Serve(HttpListenerContext context)
         {
+            var request = context.Request;
             var response = context.Response;
             string text;
             try
             {
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                string account = Account(context.Request.Headers["Authorization"]);
-                if (account == null)
+                string body = new StreamReader(request.InputStream).ReadToEnd();
+                string[] path = request.Url.AbsolutePath.Split('/').Select(Uri.UnescapeDataString).ToArray();
+                int users = Array.IndexOf(path, "users");
+                string authorization = request.Headers["Authorization"] ?? "";
+                string account = Account(authorization);
+                if (path.Last() == "token")
+                {
+                    response.ContentType = "application/json";
+                    text = Token(body, response).ToString();
+                }
+                else if (users >= 0)
+                {
+                    response.ContentType = "application/json";
+                    if (authorization.StartsWith("Bearer ") && tokens.Contains(authorization.Substring(7)))
+                        text = Rest(request.HttpMethod, path.Skip(users + 1).ToArray(), request.QueryString, body, response)?.ToString() ?? "";
+                    else
+                        text = Refuse(response, 401, "InvalidAuthenticationToken").ToString();
+                }
+                else if (account == null)
                 {
                     response.StatusCode = 401;
                     response.AddHeader("WWW-Authenticate", "Basic realm=\"Exchange\"");
@@ -77,7 +99,7 @@ namespace CalendarStub
                 response.StatusCode = 500;
                 text = e.Message;
             }
-            Console.WriteLine("{0} {1} {2}", context.Request.HttpMethod, context.Request.Url.PathAndQuery, response.StatusCode);
+            Console.WriteLine("{0} {1} {2}", request.HttpMethod, request.Url.PathAndQuery, response.StatusCode);
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             response.OutputStream.Write(bytes, 0, bytes.Length);
             response.Close();
@@ -86,7 +108,7 @@ namespace CalendarStub
         /// <summary>The address of the account that a Basic Authorization header signs in, null when none does.</summary>
         static string Account(string authorization)
         {
-            if (authorization == null || !authorization.StartsWith("Basic ")) return null;
+            if (!authorization.StartsWith("Basic ")) return null;
             string[] pair = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(new[] { ':' }, 2);
             return data.accounts.FirstOrDefault(a => Same(a.address, pair[0]) && pair.Length == 2 && a.password == pair[1])?.address;
         }
@@ -150,6 +172,89 @@ namespace CalendarStub
                 default:
                     throw new NotSupportedException(operation.Name.LocalName + " is not played by this stand-in");
             }
+        }
+
+        /// <summary>Answers a client-credentials token request: a new bearer token for a client of the data file.</summary>
+        static JObject Token(string body, HttpListenerResponse response)
+        {
+            var form = body.Split('&').Select(field => field.Split(new[] { '=' }, 2))
+                .ToDictionary(field => field[0], field => field.Length > 1 ? Uri.UnescapeDataString(field[1].Replace('+', ' ')) : "");
+            string Field(string name) => form.TryGetValue(name, out string value) ? value : null;
+            if (Field("grant_type") != "client_credentials" || !data.clients.Any(c => c.id == Field("client_id") && c.secret == Field("client_secret")))
+            {
+                response.StatusCode = 401;
+                return new JObject { ["error"] = "invalid_client" };
+            }
+            string token = NewId();
+            tokens.Add(token);
+            return new JObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600 };
+        }
+
+        /// <summary>Answers a calendar REST call; path starts at the mailbox: {mailbox}/calendar/calendarView, {mailbox}/calendar/events[/{id}], {mailbox}/events/{id}.</summary>
+        static JToken Rest(string method, string[] path, System.Collections.Specialized.NameValueCollection query, string body, HttpListenerResponse response)
+        {
+            var mailbox = Find(Calendars(), path[0]);
+            string expand = query["$expand"] ?? "";
+            string id = path.Length > 2 && path[path.Length - 2] == "events" ? path.Last() : null;
+            items.TryGetValue(id ?? "", out Item item);
+            if (mailbox == null || id != null && (item == null || !Same(item.Mailbox, mailbox.address)))
+                return Refuse(response, 404, mailbox == null ? "ErrorInvalidUser" : "ErrorItemNotFound");
+            if (method == "GET" && path.Last() == "calendarView")
+                return new JObject { ["value"] = new JArray(Calendar(mailbox.address, Time(query["startDateTime"]), Time(query["endDateTime"])).Select(i => Json(i, expand))) };
+            if (method == "POST" && id == null)
+            {
+                item = new Item { Mailbox = mailbox.address, OrganizerName = mailbox.name, OrganizerAddress = mailbox.address };
+                Patch(item, body);
+                items.Add(item.Id, item);
+                response.StatusCode = 201;
+            }
+            else if (method == "PATCH" && item != null)
+                Patch(item, body);
+            else if (method == "DELETE" && item != null)
+            {
+                items.Remove(item.Id);
+                response.StatusCode = 204;
+                return null;
+            }
+            else if (method != "GET" || item == null)
+                return Refuse(response, 405, "ErrorInvalidRequest");
+            return Json(item, expand);
+        }
+
+        static JObject Refuse(HttpListenerResponse response, int status, string code)
+        {
+            response.StatusCode = status;
+            return new JObject { ["error"] = new JObject { ["code"] = code, ["message"] = code } };
+        }
+
+        /// <summary>Sets the fields that a JSON event body holds.</summary>
+        static void Patch(Item item, string body)
+        {
+            var fields = JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            item.Subject = (string)fields["subject"] ?? item.Subject;
+            item.Location = (string)fields["location"]?["displayName"] ?? item.Location;
+            if (fields["start"] != null) item.Start = Time((string)fields["start"]["dateTime"]);
+            if (fields["end"] != null) item.End = Time((string)fields["end"]["dateTime"]);
+            foreach (var property in fields["singleValueExtendedProperties"] ?? new JArray())
+                item.Properties[(string)property["id"]] = (string)property["value"];
+            item.ChangeKey = NewId();
+        }
+
+        /// <summary>An event as JSON, with the extended properties that $expand names.</summary>
+        static JObject Json(Item item, string expand)
+        {
+            var json = new JObject
+            {
+                ["id"] = item.Id, ["changeKey"] = item.ChangeKey, ["subject"] = item.Subject,
+                ["isAllDay"] = false, ["isCancelled"] = false, ["sensitivity"] = "normal",
+                ["start"] = new JObject { ["dateTime"] = item.Start.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff"), ["timeZone"] = "UTC" },
+                ["end"] = new JObject { ["dateTime"] = item.End.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff"), ["timeZone"] = "UTC" },
+                ["location"] = new JObject { ["displayName"] = item.Location },
+                ["organizer"] = new JObject { ["emailAddress"] = new JObject { ["name"] = item.OrganizerName, ["address"] = item.OrganizerAddress } }
+            };
+            if (expand.Contains("singleValueExtendedProperties"))
+                json["singleValueExtendedProperties"] = new JArray(item.Properties.Where(p => expand.Contains(p.Key)).Select(p => new JObject { ["id"] = p.Key, ["value"] = p.Value }));
+            return json;
         }
 
         /// <summary>A response message: Success with its content, or Error with the code when the content is null.</summary>
