@@ -41,6 +41,7 @@ namespace room_custom_provider.Tests
             var listed = await Service.Read(await client.GetAsync("rooms/" + Room + "/events?start=2030-02-02T00:00:00Z&end=2030-02-03T00:00:00Z"));
             Assert.Contains((string)inside["id"], listed.Select(e => (string)e["id"]));
             Assert.DoesNotContain((string)outside["id"], listed.Select(e => (string)e["id"]));
+            Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("rooms/nobody@example.com/events?start=2030-02-02T00:00:00Z&end=2030-02-03T00:00:00Z")).StatusCode);
         }
 
         [Fact]

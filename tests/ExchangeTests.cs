@@ -43,6 +43,7 @@ namespace room_custom_provider.Tests
             Assert.Equal("Standup", (string)meeting["title"]);
             Assert.Equal(Room, (string)meeting["room"]["id"]);
             Assert.Equal("service@example.com", (string)meeting["organizer"]["id"]);
+            Assert.Equal("Q&A <Standup>", (string)(await Service.Book(client, Room, "Q&A <Standup>", Service.Time(10), Service.Time(40)))["title"]);
         }
 
         [Fact]
@@ -68,9 +69,9 @@ namespace room_custom_provider.Tests
         public async Task ChecksInAndRenames()
         {
             var booked = await Service.Book(client, Room, "Planning", Service.Time(0), Service.Time(30));
-            var updated = await Service.Read(await client.PutAsync("rooms/" + Room + "/events/" + booked["id"], Service.Json(new { isCheckedIn = true, title = "Planning, checked in", metadata = new { } })));
+            var updated = await Service.Read(await client.PutAsync("rooms/" + Room + "/events/" + booked["id"], Service.Json(new { isCheckedIn = true, title = "Planning & checked in", metadata = new { } })));
             Assert.True((bool)updated["isCheckedIn"]);
-            Assert.Equal("Planning, checked in", (string)updated["title"]);
+            Assert.Equal("Planning & checked in", (string)updated["title"]);
             Assert.NotEqual((string)booked["key"], (string)updated["key"]);
         }
 
@@ -96,11 +97,12 @@ namespace room_custom_provider.Tests
         }
 
         [Fact]
-        public async Task SelfTestPassesAll()
+        public async Task SelfTestReportsEachResult()
         {
             var response = await client.GetAsync("test?room=beta.room@example.com");
             Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
             Assert.Contains("Tests: 9, Passed: 9, Failed: 0", await response.Content.ReadAsStringAsync());
+            Assert.Contains("Tests: 9, Passed: 3, Failed: 6", await (await client.GetAsync("test?room=nobody@example.com")).Content.ReadAsStringAsync());
         }
 
         [Fact]

@@ -35,9 +35,10 @@ namespace room_custom_provider.Controllers
         }
 
         [HttpGet, Route("{roomid}/events")]
-        public List<Event> GetEvents(string roomid, DateTime start, DateTime end)
+        public IHttpActionResult GetEvents(string roomid, DateTime start, DateTime end)
         {
-            return provider.GetEvents(roomid, start, end);
+            List<Event> events = provider.GetEvents(roomid, start, end);
+            return events == null ? (IHttpActionResult)InternalServerError() : Ok(events);
         }
 
         [HttpGet, Route("{roomid}/events/{eventid}")]

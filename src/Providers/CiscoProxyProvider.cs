@@ -100,6 +100,8 @@ namespace room_custom_provider.Providers
                 request.AddHeader("Authorization", "Bearer " + bearerToken);
                 request.AlwaysMultipartFormData = true;
                 IRestResponse response = client.Execute(request);
+                if (!response.IsSuccessful)
+                    throw new Exception("Request to calendar API failed: " + response.StatusCode);
                 dynamic outObject = JsonConvert.DeserializeObject(response.Content);
                 if (outObject != null && outObject.value != null)
                 {
@@ -116,6 +118,7 @@ namespace room_custom_provider.Providers
             {
                 logger.Error(ee.Message);
                 logger.Error(ee.StackTrace);
+                items = null;
             }
             return items;
         }

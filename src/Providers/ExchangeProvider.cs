@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml.Linq;
 using System.Xml.XPath;
@@ -151,7 +152,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/></soap:Header>", ConfigurationManager.AppSettings["Version"]);
                 sb.Append("<soap:Body><m:ResolveNames ContactDataShape='AllProperties' ReturnFullContactData='true'>");
-                sb.AppendFormat("<m:UnresolvedEntry>{0}</m:UnresolvedEntry>", room);
+                sb.AppendFormat("<m:UnresolvedEntry>{0}</m:UnresolvedEntry>", SecurityElement.Escape(room));
                 sb.Append("</m:ResolveNames></soap:Body></soap:Envelope>");
                 var proxy = HttpUtilities.getConfiguredWebProxy();
                 string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
@@ -206,7 +207,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/></soap:Header>", ConfigurationManager.AppSettings["Version"]);
                 sb.Append("<soap:Body><m:ResolveNames ContactDataShape='AllProperties' ReturnFullContactData='true'>");
-                sb.AppendFormat("<m:UnresolvedEntry>{0}</m:UnresolvedEntry>", people);
+                sb.AppendFormat("<m:UnresolvedEntry>{0}</m:UnresolvedEntry>", SecurityElement.Escape(people));
                 sb.Append("</m:ResolveNames></soap:Body></soap:Envelope>");
                 var proxy = HttpUtilities.getConfiguredWebProxy();
                 string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
@@ -262,7 +263,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                 {
-                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                 }
                 else
                 {
@@ -331,7 +332,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                 {
-                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                 }
                 else
                 {
@@ -341,7 +342,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<t:AdditionalProperties><t:FieldURI FieldURI='item:Subject'/><t:FieldURI FieldURI='calendar:Start'/><t:FieldURI FieldURI='calendar:End'/><t:FieldURI FieldURI='item:Sensitivity'/>");
                 sb.Append("<t:ExtendedFieldURI PropertySetId='4d56ce2d-2cae-430d-8ccc-a03f12520320' PropertyName='isCheckedIn' PropertyType='Boolean' />");
                 sb.Append("</t:AdditionalProperties></m:ItemShape>");
-                sb.AppendFormat("<m:ItemIds><t:ItemId Id='{0}' />", itemid);
+                sb.AppendFormat("<m:ItemIds><t:ItemId Id='{0}' />", SecurityElement.Escape(itemid));
                 sb.Append("</m:ItemIds></m:GetItem></soap:Body></soap:Envelope>");
                 var proxy = HttpUtilities.getConfiguredWebProxy();
                 string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
@@ -415,7 +416,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                 {
-                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                 }
                 else
                 {
@@ -522,7 +523,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                 {
-                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                 }
                 else
                 {
@@ -531,10 +532,10 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Body><m:CreateItem SendMeetingInvitations='SendToAllAndSaveCopy'>");
                 sb.AppendFormat("<m:SavedItemFolderId><t:FolderId Id='{0}' ChangeKey='{1}' /></m:SavedItemFolderId>", folder.id, folder.key);
                 sb.Append("<m:Items><t:CalendarItem>");
-                sb.AppendFormat("<t:Subject>{0}</t:Subject>", meeting.title);
-                sb.AppendFormat("<t:Start>{0}</t:Start>", meeting.start);
-                sb.AppendFormat("<t:End>{0}</t:End>", meeting.end);
-                sb.AppendFormat("<t:Resources><t:Attendee><t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox></t:Attendee></t:Resources>", roomid);
+                sb.AppendFormat("<t:Subject>{0}</t:Subject>", SecurityElement.Escape(meeting.title));
+                sb.AppendFormat("<t:Start>{0}</t:Start>", SecurityElement.Escape(meeting.start));
+                sb.AppendFormat("<t:End>{0}</t:End>", SecurityElement.Escape(meeting.end));
+                sb.AppendFormat("<t:Resources><t:Attendee><t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox></t:Attendee></t:Resources>", SecurityElement.Escape(roomid));
                 sb.Append("<t:ExtendedProperty><t:ExtendedFieldURI PropertySetId='4d56ce2d-2cae-430d-8ccc-a03f12520320' PropertyName='isCheckedIn' PropertyType='Boolean' />");
                 sb.AppendFormat("<t:Value>{0}</t:Value>", meeting.isCheckedIn.ToString().ToLower());
                 sb.Append("</t:ExtendedProperty>");
@@ -598,14 +599,14 @@ namespace room_custom_provider.Providers
                     sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                     if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                     {
-                        sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                        sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                     }
                     else
                     {
                         sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/></soap:Header>", ConfigurationManager.AppSettings["Version"]);
                     }
                     sb.Append("<soap:Body><m:UpdateItem ConflictResolution='AlwaysOverwrite' SendMeetingInvitationsOrCancellations='SendToNone'><m:ItemChanges><t:ItemChange>");
-                    sb.AppendFormat("<t:ItemId Id='{0}' ChangeKey='{1}' />", eventid, eventToEdit.key);
+                    sb.AppendFormat("<t:ItemId Id='{0}' ChangeKey='{1}' />", SecurityElement.Escape(eventid), eventToEdit.key);
                     sb.Append("<t:Updates>");
                     if (meeting.isCheckedIn)
                     {
@@ -632,13 +633,13 @@ namespace room_custom_provider.Providers
                     if (meeting.start != null)
                     {
                         sb.Append("<t:SetItemField><t:FieldURI FieldURI='calendar:Start' /><t:CalendarItem>");
-                        sb.AppendFormat("<t:Start>{0}</t:Start>", (meeting.start));
+                        sb.AppendFormat("<t:Start>{0}</t:Start>", SecurityElement.Escape(meeting.start));
                         sb.Append("</t:CalendarItem></t:SetItemField>");
                     }
                     if (meeting.title != null)
                     {
                         sb.Append("<t:SetItemField><t:FieldURI FieldURI='item:Subject' /><t:CalendarItem>");
-                        sb.AppendFormat("<t:Subject>{0}</t:Subject>", meeting.title);
+                        sb.AppendFormat("<t:Subject>{0}</t:Subject>", SecurityElement.Escape(meeting.title));
                         sb.Append("</t:CalendarItem></t:SetItemField>");
                     }
                     sb.Append("</t:Updates></t:ItemChange></m:ItemChanges></m:UpdateItem></soap:Body></soap:Envelope>");
@@ -690,7 +691,7 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                 {
-                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                 }
                 else
                 {
@@ -698,7 +699,7 @@ namespace room_custom_provider.Providers
                 }
                 sb.Append("<soap:Body><m:CreateItem MessageDisposition='SaveOnly'><m:Items><t:DeclineItem><t:Sensitivity>Private</t:Sensitivity>");
                 sb.Append("<t:Body BodyType='Text'>Meeting cancelled on screen</t:Body>");
-                sb.AppendFormat("<t:ReferenceItemId Id='{0}' />", eventid);
+                sb.AppendFormat("<t:ReferenceItemId Id='{0}' />", SecurityElement.Escape(eventid));
                 sb.Append("</t:DeclineItem></m:Items></m:CreateItem></soap:Body></soap:Envelope>");
                 var proxy = HttpUtilities.getConfiguredWebProxy();
                 string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
@@ -751,14 +752,14 @@ namespace room_custom_provider.Providers
                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                 if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
                 {
-                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], roomid);
+                    sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(roomid));
                 }
                 else
                 {
                     sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/></soap:Header>", ConfigurationManager.AppSettings["Version"]);
                 }
                 sb.Append("<soap:Body><m:DeleteItem DeleteType='MoveToDeletedItems' SendMeetingCancellations='SendToAllAndSaveCopy'><m:ItemIds>");
-                sb.AppendFormat(" <t:ItemId Id='{0}' ChangeKey='{1}' />", eventid, eventToDelete.key);
+                sb.AppendFormat(" <t:ItemId Id='{0}' ChangeKey='{1}' />", SecurityElement.Escape(eventid), eventToDelete.key);
                 sb.Append("</m:ItemIds></m:DeleteItem></soap:Body></soap:Envelope>");
                 var proxy = HttpUtilities.getConfiguredWebProxy();
                 string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
@@ -797,14 +798,14 @@ namespace room_custom_provider.Providers
             sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
             if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["IsImpersonate"]) && ConfigurationManager.AppSettings["IsImpersonate"].ToLower() == "true")
             {
-                sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], room);
+                sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/> <t:ExchangeImpersonation><t:ConnectingSID><t:SmtpAddress>{1}</t:SmtpAddress></t:ConnectingSID></t:ExchangeImpersonation></soap:Header>", ConfigurationManager.AppSettings["Version"], SecurityElement.Escape(room));
             }
             else
             {
                 sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/></soap:Header>", ConfigurationManager.AppSettings["Version"]);
             }
             sb.Append("<soap:Body><m:GetFolder><m:FolderShape><t:BaseShape>AllProperties</t:BaseShape></m:FolderShape>");
-            sb.AppendFormat("<m:FolderIds><t:DistinguishedFolderId Id='calendar'><t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox></t:DistinguishedFolderId></m:FolderIds>", room);
+            sb.AppendFormat("<m:FolderIds><t:DistinguishedFolderId Id='calendar'><t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox></t:DistinguishedFolderId></m:FolderIds>", SecurityElement.Escape(room));
             sb.Append("</m:GetFolder></soap:Body></soap:Envelope>");
             var proxy = HttpUtilities.getConfiguredWebProxy();
             string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
@@ -848,9 +849,9 @@ namespace room_custom_provider.Providers
             testGetPeople(ref output, ref passed);
             Event newEvent = testQuickBook(testroomemail, ref output, ref passed);
             testEventList(testroomemail, newEvent, ref output, ref passed, false);
-            Event event2 = testUpdateEvent(testroomemail, newEvent.id, ref output, ref passed);
+            Event event2 = testUpdateEvent(testroomemail, newEvent?.id, ref output, ref passed);
             testEventList(testroomemail, event2, ref output, ref passed, false);
-            testDeleteEvent(testroomemail, event2.id, ref output, ref passed);
+            testDeleteEvent(testroomemail, event2?.id, ref output, ref passed);
             testEventList(testroomemail, event2, ref output, ref passed, true);
             int totalTests = 9;
             int failedTests = totalTests - passed;
@@ -1016,7 +1017,7 @@ namespace room_custom_provider.Providers
         }
         private bool isSameMeeting(Event source, Event target)
         {
-            return source.id == target.id &&
+            return source != null && source.id == target.id &&
                 source.start == target.start &&
                 source.end == target.end &&
                 source.organizer.id == target.organizer.id &&
