@@ -44,8 +44,8 @@ namespace room_custom_provider.Providers
         /// <returns>List of room</returns>
         public List<Room> GetRooms()
         {
+            List<Room> roomLists = new List<Room>();
             List<Room> rooms = new List<Room>();
-            List<Room> RoomLists = new List<Room>();
 
             try
             {
@@ -71,23 +71,23 @@ namespace room_custom_provider.Providers
                         foreach (var e in es)
                         {
 
-                            Room room = new Room();
-                            room.id = e.XPathSelectElement("EmailAddress")?.Value;
-                            room.name = e.XPathSelectElement("Name")?.Value;
-                            rooms.Add(room);
+                            Room roomList = new Room();
+                            roomList.id = e.XPathSelectElement("EmailAddress")?.Value;
+                            roomList.name = e.XPathSelectElement("Name")?.Value;
+                            roomLists.Add(roomList);
                         }
                     }
 
-                    if (rooms.Count() > 0)
+                    if (roomLists.Count() > 0)
                     {
-                        foreach (Room room in rooms)
+                        foreach (Room roomList in roomLists)
                         {
                             try
                             {
                                 sb = new StringBuilder("");
                                 sb.Append("<soap:Envelope xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:m='http://schemas.microsoft.com/exchange/services/2006/messages' xmlns:t='http://schemas.microsoft.com/exchange/services/2006/types' xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>");
                                 sb.AppendFormat("<soap:Header><t:RequestServerVersion Version='{0}'/></soap:Header>", ConfigurationManager.AppSettings["Version"]);
-                                sb.AppendFormat("<soap:Body><m:GetRooms><m:RoomList><t:EmailAddress>{0}</t:EmailAddress></m:RoomList></m:GetRooms>", room.id);
+                                sb.AppendFormat("<soap:Body><m:GetRooms><m:RoomList><t:EmailAddress>{0}</t:EmailAddress></m:RoomList></m:GetRooms>", roomList.id);
                                 sb.Append("</soap:Body></soap:Envelope>");
                                 string subResult = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
                                 if (subResult != null)
@@ -99,10 +99,10 @@ namespace room_custom_provider.Providers
                                     {
                                         foreach (var subE in subEs)
                                         {
-                                            Room subrooms = new Room();
-                                            subrooms.id = subE.XPathSelectElement("Id/EmailAddress")?.Value;
-                                            subrooms.name = subE.XPathSelectElement("Id/Name")?.Value;
-                                            RoomLists.Add(subrooms);
+                                            Room room = new Room();
+                                            room.id = subE.XPathSelectElement("Id/EmailAddress")?.Value;
+                                            room.name = subE.XPathSelectElement("Id/Name")?.Value;
+                                            rooms.Add(room);
                                         }
                                     }
                                 }
@@ -110,7 +110,7 @@ namespace room_custom_provider.Providers
                             }
                             catch (Exception ex)
                             {
-                                logger.Error(room.id + ": " + ex.InnerException?.ToString());
+                                logger.Error(roomList.id + ": " + ex.InnerException?.ToString());
                                 logger.Error(ex.Message);
                                 logger.Error(ex.StackTrace);
                             }
@@ -128,7 +128,7 @@ namespace room_custom_provider.Providers
             }
 
 
-            return RoomLists;
+            return rooms;
         }
 
         /// <summary>
@@ -811,10 +811,10 @@ namespace room_custom_provider.Providers
             string result = HttpUtilities.XMLPostRequest(sb.ToString(), ConfigurationManager.AppSettings["CalendarProviderEndpoint"], proxy);
             if (result != null)
             {
-                XDocument xdocCategories = XDocument.Parse(result);
-                HttpUtilities.RemoveNamespaces(xdocCategories);
+                XDocument xdoc = XDocument.Parse(result);
+                HttpUtilities.RemoveNamespaces(xdoc);
 
-                var e = xdocCategories.XPathSelectElement("/Envelope/Body/GetFolderResponse/ResponseMessages/GetFolderResponseMessage/Folders/CalendarFolder/FolderId");
+                var e = xdoc.XPathSelectElement("/Envelope/Body/GetFolderResponse/ResponseMessages/GetFolderResponseMessage/Folders/CalendarFolder/FolderId");
                 if (e != null)
                 {
                     Models.Folder folder = new Models.Folder();
@@ -849,10 +849,10 @@ namespace room_custom_provider.Providers
             testGetPeople(ref output, ref passed);
             Event newEvent = testQuickBook(testroomemail, ref output, ref passed);
             testEventList(testroomemail, newEvent, ref output, ref passed, false);
-            Event event2 = testUpdateEvent(testroomemail, newEvent?.id, ref output, ref passed);
-            testEventList(testroomemail, event2, ref output, ref passed, false);
-            testDeleteEvent(testroomemail, event2?.id, ref output, ref passed);
-            testEventList(testroomemail, event2, ref output, ref passed, true);
+            Event updatedEvent = testUpdateEvent(testroomemail, newEvent?.id, ref output, ref passed);
+            testEventList(testroomemail, updatedEvent, ref output, ref passed, false);
+            testDeleteEvent(testroomemail, updatedEvent?.id, ref output, ref passed);
+            testEventList(testroomemail, updatedEvent, ref output, ref passed, true);
             int totalTests = 9;
             int failedTests = totalTests - passed;
             output += String.Format("<br><br><b>Summary: </b> Tests: {0}, Passed: {1}, Failed: {2}", totalTests, passed, failedTests);
