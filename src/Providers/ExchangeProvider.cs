@@ -359,7 +359,7 @@ namespace room_custom_provider.Providers
                         var isCheckedInElement = e.XPathSelectElement("ExtendedProperty[ExtendedFieldURI/@PropertyName=\"isCheckedIn\"]/Value");
                         if (isCheckedInElement != null)
                         {
-                            isCheckedIn = bool.Parse(isCheckedInElement?.Value);
+                            isCheckedIn = bool.Parse(isCheckedInElement.Value);
                         }
                         Event subresponse = new Event
                         {
@@ -371,7 +371,7 @@ namespace room_custom_provider.Providers
                             isEditable = true,
                             isAllDay = bool.Parse(e.XPathSelectElement("IsAllDayEvent")?.Value),
                             isCheckedIn = isCheckedIn,
-                            isPrivate = e.XPathSelectElement("Sensitivity")?.Value == "Private" ? true : false
+                            isPrivate = e.XPathSelectElement("Sensitivity")?.Value == "Private"
                         };
 
                         subresponse.room = new RoomInEvent { id = roomid };
@@ -381,7 +381,7 @@ namespace room_custom_provider.Providers
                         {
                             subresponse.isCancelled = false;
 
-                        }; 
+                        }
                         response = subresponse;
                     }
 
@@ -454,7 +454,7 @@ namespace room_custom_provider.Providers
                                 var isCheckedInElement = e.XPathSelectElement("ExtendedProperty[ExtendedFieldURI/@PropertyName=\"isCheckedIn\"]/Value");
                                 if (isCheckedInElement != null)
                                 {
-                                    isCheckedIn = bool.Parse(isCheckedInElement?.Value);
+                                    isCheckedIn = bool.Parse(isCheckedInElement.Value);
                                 }
                                 Event subresponse = new Event
                                 {
@@ -466,7 +466,7 @@ namespace room_custom_provider.Providers
                                     isEditable = true,
                                     isAllDay = bool.Parse(e.XPathSelectElement("IsAllDayEvent")?.Value),
                                     isCheckedIn = isCheckedIn,
-                                    isPrivate = e.XPathSelectElement("Sensitivity")?.Value == "Private" ? true : false
+                                    isPrivate = e.XPathSelectElement("Sensitivity")?.Value == "Private"
                                 };
 
                                 subresponse.room = new RoomInEvent { id = roomid };
@@ -623,7 +623,7 @@ namespace room_custom_provider.Providers
                         if (end < DateTime.Parse(eventToEdit.end))
                         {
                             end = end.AddMinutes(-1);
-                        };
+                        }
                         string endtime = end.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
 
                         sb.Append("<t:SetItemField><t:FieldURI FieldURI='calendar:End' /><t:CalendarItem>");
@@ -918,13 +918,12 @@ namespace room_custom_provider.Providers
         {
             output += "<br><br>";
             output += "Testing quick book event: ";
-            string room = roomid;
             EventCreate meeting = new EventCreate();
             meeting.title = "testing quick book";
             meeting.isCheckedIn = true;
             meeting.start = DateTime.UtcNow.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
             meeting.end = DateTime.UtcNow.AddMinutes(30).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
-            Event response = CreateEvent(room, meeting);
+            Event response = CreateEvent(roomid, meeting);
             if (response != null)
             {
                 output += String.Format(" <b>success</b>. ID: {0}, Title: {1}, Start: {2}, End: {3}, Checked in: {4}", response.id, response.title, response.start, response.end, response.isCheckedIn);
@@ -942,15 +941,13 @@ namespace room_custom_provider.Providers
         {
             output += "<br><br>";
             output += "Attempting to update event: ";
-            string room = roomid;
-            string evt = eventid;
             EventUpdate meeting = new EventUpdate();
             meeting.title = "test update event title";
             meeting.isCheckedIn = true;
             meeting.metadata = new Metadata();
             meeting.start = DateTime.UtcNow.AddMinutes(-10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
             meeting.end = DateTime.UtcNow.AddMinutes(40).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
-            Event response = UpdateEvent(room, evt, meeting);
+            Event response = UpdateEvent(roomid, eventid, meeting);
             if (response != null)
             {
                 output += String.Format(" <b>success</b>. ID: {0}, Title: {1}, Start: {2}, End: {3}, Checked in: {4}", response.id, response.title, response.start, response.end, response.isCheckedIn);
@@ -999,7 +996,7 @@ namespace room_custom_provider.Providers
             }
             if (found)
             {
-                output += String.Format("<b>success</b>: found a match to the quick book event created/updated earlier from " + outlookEvents.Count.ToString() + " events.");
+                output += "<b>success</b>: found a match to the quick book event created/updated earlier from " + outlookEvents.Count.ToString() + " events.";
                 if (!isdelete)
                 {
                     passed++;
