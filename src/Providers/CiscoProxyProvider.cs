@@ -86,10 +86,10 @@ namespace room_custom_provider.Providers
             try
             {
                 var bearerToken = AuthenticationService.getBearerToken(bearerTokenURL, clientId, clientSecret);
-                var end1 = end.ToUniversalTime();
-                var start1 = start.ToUniversalTime();
+                var utcEnd = end.ToUniversalTime();
+                var utcStart = start.ToUniversalTime();
                 var client = new RestClient(string.Format("{0}/users/{1}/calendar/calendarView?startDateTime={2}&endDateTime={3}&$select={4}&$expand={5}&&$orderby=start/datetime+desc&&$top=5000",
-        apiBaseURL, PathSegment(roomid), start1.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), end1.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"),
+        apiBaseURL, PathSegment(roomid), utcStart.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), utcEnd.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"),
         "subject,isAllDay,isCancelled,organizer,start,end,location,sensitivity,responseStatus",
         "singleValueExtendedProperties($filter=id eq 'String {de66ad5f-6c19-4d33-8cd0-3557275a85aa} Name Metadata')"
     ))
@@ -263,7 +263,7 @@ namespace room_custom_provider.Providers
                 dynamic outObject = JsonConvert.DeserializeObject(response.Content);
                 if (outObject != null)
                 {
-                    var instructorlist = new
+                    var checkinMetadata = new
                     {
                         singleValueExtendedProperties = new[]{
                             new { id = "String {de66ad5f-6c19-4d33-8cd0-3557275a85aa} Name Metadata", value = "{\'checkin\': "+meeting.isCheckedIn.ToString().ToLower()+"}" }
@@ -277,7 +277,7 @@ namespace room_custom_provider.Providers
                     request = new RestRequest(Method.PATCH);
                     request.AddHeader("Authorization", "Bearer " + bearerToken);
                     request.RequestFormat = DataFormat.Json;
-                    request.AddJsonBody(instructorlist);
+                    request.AddJsonBody(checkinMetadata);
                     response = client.Execute(request);
 
                     rm = CastEvent(roomid, outObject);
@@ -326,23 +326,23 @@ namespace room_custom_provider.Providers
                 request.AddHeader("Authorization", "Bearer " + bearerToken);
                 request.RequestFormat = DataFormat.Json;
                 if (meeting.isCheckedIn == true){
-                    var instructorlist = new
+                    var checkinMetadata = new
                     {
                         singleValueExtendedProperties = new[]{
                             new { id = "String {de66ad5f-6c19-4d33-8cd0-3557275a85aa} Name Metadata", value = "{\'checkin\': "+meeting.isCheckedIn.ToString().ToLower()+"}" }
                         }
                     };
-                    var request2 = new RestRequest(Method.POST);
+                    var checkinRequest = new RestRequest(Method.POST);
                     client = new RestClient(string.Format("{0}/users/{1}/calendar/events/{2}",
                         apiBaseURL, PathSegment(roomid), PathSegment(eventid)))
                     {
                         Timeout = -1,
                     };
-                    request2 = new RestRequest(Method.PATCH);
-                    request2.AddHeader("Authorization", "Bearer " + bearerToken);
-                    request2.RequestFormat = DataFormat.Json;
-                    request2.AddJsonBody(instructorlist);
-                    var response2 = client.Execute(request2);
+                    checkinRequest = new RestRequest(Method.PATCH);
+                    checkinRequest.AddHeader("Authorization", "Bearer " + bearerToken);
+                    checkinRequest.RequestFormat = DataFormat.Json;
+                    checkinRequest.AddJsonBody(checkinMetadata);
+                    var checkinResponse = client.Execute(checkinRequest);
                 }
 
                 if (meeting.end != null)
