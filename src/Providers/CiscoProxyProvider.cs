@@ -17,10 +17,10 @@ namespace room_custom_provider.Providers
 
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        private string clientId = Convert.ToString(ConfigurationManager.AppSettings["ClientId"]);
-        private string clientSecret = Convert.ToString(ConfigurationManager.AppSettings["ClientSecret"]);
-        private string apiBaseURL = Convert.ToString(ConfigurationManager.AppSettings["CalendarProviderEndpoint"]);
-        private string bearerTokenURL = Convert.ToString(ConfigurationManager.AppSettings["BearerTokenEndpoint"]);
+        private string clientId = ConfigurationManager.AppSettings["ClientId"];
+        private string clientSecret = ConfigurationManager.AppSettings["ClientSecret"];
+        private string apiBaseURL = ConfigurationManager.AppSettings["CalendarProviderEndpoint"];
+        private string bearerTokenURL = ConfigurationManager.AppSettings["BearerTokenEndpoint"];
 
         private static string PathSegment(string value)
         {
@@ -82,7 +82,6 @@ namespace room_custom_provider.Providers
         public List<Event> GetEvents(string roomid, DateTime start, DateTime end)
         {
             var items = new List<Event>();
-            List<string> ids = new List<string>();
             try
             {
                 var bearerToken = AuthenticationService.getBearerToken(bearerTokenURL, clientId, clientSecret);
@@ -332,17 +331,16 @@ namespace room_custom_provider.Providers
                             new { id = "String {de66ad5f-6c19-4d33-8cd0-3557275a85aa} Name Metadata", value = "{\'checkin\': "+meeting.isCheckedIn.ToString().ToLower()+"}" }
                         }
                     };
-                    var checkinRequest = new RestRequest(Method.POST);
                     client = new RestClient(string.Format("{0}/users/{1}/calendar/events/{2}",
                         apiBaseURL, PathSegment(roomid), PathSegment(eventid)))
                     {
                         Timeout = -1,
                     };
-                    checkinRequest = new RestRequest(Method.PATCH);
+                    var checkinRequest = new RestRequest(Method.PATCH);
                     checkinRequest.AddHeader("Authorization", "Bearer " + bearerToken);
                     checkinRequest.RequestFormat = DataFormat.Json;
                     checkinRequest.AddJsonBody(checkinMetadata);
-                    var checkinResponse = client.Execute(checkinRequest);
+                    client.Execute(checkinRequest);
                 }
 
                 if (meeting.end != null)
