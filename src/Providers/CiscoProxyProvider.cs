@@ -331,11 +331,6 @@ namespace room_custom_provider.Providers
                             new { id = "String {de66ad5f-6c19-4d33-8cd0-3557275a85aa} Name Metadata", value = "{\'checkin\': "+meeting.isCheckedIn.ToString().ToLower()+"}" }
                         }
                     };
-                    client = new RestClient(string.Format("{0}/users/{1}/calendar/events/{2}",
-                        apiBaseURL, PathSegment(roomid), PathSegment(eventid)))
-                    {
-                        Timeout = -1,
-                    };
                     var checkinRequest = new RestRequest(Method.PATCH);
                     checkinRequest.AddHeader("Authorization", "Bearer " + bearerToken);
                     checkinRequest.RequestFormat = DataFormat.Json;
